@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SLLidarCSDemo
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace SLLidarCSDemo
+{
+    /// <summary>
+    /// One scan point: theta in degrees, distant in mm.
+    /// </summary>
+    public struct LidarData
+    {
+        public float theta;
+        public float distant;
+    }
+}
