@@ -456,7 +456,7 @@ namespace SLLidarCSDemo {
                 TUIOsvr.ProcessTUIO(trackingPoints);
                 foreach (TrackingPoint _tpoint in trackingPoints)
                 {
-                    if (_tpoint.HP > 0)
+                    if (_tpoint.HP >= 0)
                     {
                         _tmpPoints.Add(_tpoint);
                     }
@@ -483,7 +483,7 @@ namespace SLLidarCSDemo {
             List<float[]> m_Vert = new List<float[]>();
             List<float[]> vertAroundCenter = new List<float[]>();
 
-            for (int i_d = 1; i_d < m_DataCount; i_d++)
+            for (int i_d = 0; i_d < m_DataCount; i_d++)
             {
                 if (inTheField(screen, m_Data[i_d].theta, m_Data[i_d].distant))
                 {
@@ -519,7 +519,7 @@ namespace SLLidarCSDemo {
             m_Vert.Sort(delegate (float[] x, float[] y) { return x[2].CompareTo(y[2]); });
             vertAroundCenter.Sort(delegate (float[] x, float[] y) { return x[0].CompareTo(y[0]); });
             float[] last_P = m_Vert[0];
-            int i_v2 = 1;
+            int i_v2 = 0;
             /*******distinct touch points detection********/
             bool first = true;
             while (i_v2 < m_Vert.Count)
@@ -544,12 +544,10 @@ namespace SLLidarCSDemo {
                     else
                     {
 
-                        // The point that ends a run becomes last_P and is skipped by i_v2++. It is
-                        // not stored in either blob, and the next blob starts with the point after
-                        // it.
+                        // The point that ends a run becomes last_P and is not consumed here, so the
+                        // next blob starts with it.
                         first = true;
                         last_P = m_Vert[i_v2];
-                        i_v2++;
                         break;
                     }
                 }
@@ -1057,7 +1055,6 @@ namespace SLLidarCSDemo {
             IP1.Text = read_IP1;
             IP2.Text = read_IP2;
             IP3.Text = read_IP3;
-            PORT.Text = read_PORT;
             if (read_PROTOCOL == "0")
             {
                 EPC = EthProtocol.TCP;
@@ -1070,6 +1067,7 @@ namespace SLLidarCSDemo {
                 SelTCP.IsChecked = false;
                 SelUDP.IsChecked = true;
             }
+            PORT.Text = read_PORT;
             if (read_CONTYPE == "0")
             {
                 SelSer.IsChecked = true;
