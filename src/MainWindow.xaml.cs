@@ -30,6 +30,10 @@ namespace SLLidarCSDemo {
         private LidarData[] m_Data;
         private static readonly Int32 s_MaxLength = 32768;
         private Task m_ThreadReceive, m_ThreadUpdate;
+        // m_DataLock guards m_Data, m_DataCount and allTouchPoints between the reader, update and UI
+        // threads. The reader holds m_SdkLock while it is inside the SDK.
+        private readonly object m_DataLock = new object();
+        private readonly object m_SdkLock = new object();
 
         /* Structs for detection */
         private List<int[]> m_Vert = new List<int[]>();
@@ -197,13 +201,16 @@ namespace SLLidarCSDemo {
                 Console.WriteLine("No lidar running!");
                 return;
             }
-            // The flag is cleared first so the reader and update loops stop touching the SDK
-            // before it is shut down.
+            // The flag is cleared first so the reader makes no new SDK call, and m_SdkLock waits
+            // for a call in progress before the SDK is shut down.
             m_OnScan = false;
             Console.WriteLine("Ending tasks!");
-            SLLidarSDK.EndScan();
-            SLLidarSDK.OnDisconnect();
-            SLLidarSDK.ReleaseDrive();
+            lock (m_SdkLock)
+            {
+                SLLidarSDK.EndScan();
+                SLLidarSDK.OnDisconnect();
+                SLLidarSDK.ReleaseDrive();
+            }
 
             m_OnScan = false;
         }
@@ -212,12 +219,24 @@ namespace SLLidarCSDemo {
  
         private void RPLidarAX()
         {
-            
+            // A scan is read into this buffer and then copied whole into m_Data, so the touch
+            // detection and the drawing never see one half written.
+            LidarData[] scan = new LidarData[s_MaxLength];
             while (true)
             {
                 if (m_OnScan)
                 {
-                    m_DataCount = SLLidarSDK.GetData(ref m_Data);
+                    int count;
+                    lock (m_SdkLock)
+                    {
+                        // Checked again under the lock, as a stop may have shut the SDK down since.
+                        count = m_OnScan ? SLLidarSDK.GetData(ref scan) : 0;
+                    }
+                    lock (m_DataLock)
+                    {
+                        Array.Copy(scan, m_Data, count);
+                        m_DataCount = count;
+                    }
                     if (m_DataCount == 0)
                     {
                         Thread.Sleep(5);
@@ -249,7 +268,10 @@ namespace SLLidarCSDemo {
                 // WPF which area to re-render; pixels drawn without it would not be shown.
                 wBitmap.Lock();
 
-                DrawScan(bmp);
+                lock (m_DataLock)
+                {
+                    DrawScan(bmp);
+                }
                 wBitmap.AddDirtyRect(new Int32Rect(0, 0, 400, 400));
                 wBitmap.Unlock();
             }));
@@ -263,8 +285,11 @@ namespace SLLidarCSDemo {
                 {
                     if (m_DataChanged)
                     {
-                        MultiTouch();
-                        MouseEmulator();
+                        lock (m_DataLock)
+                        {
+                            MultiTouch();
+                            MouseEmulator();
+                        }
                         
                         // The image update is queued on the UI thread. This waits at most 5 ms for
                         // the queuing task and then carries on either way, so a slow draw only
@@ -386,6 +411,7 @@ namespace SLLidarCSDemo {
                     imggraph.DrawEllipse(System.Drawing.Pens.Red, tp.X-radi/2, tp.Y-radi/2, radi, radi);
                 }
             }
+            imggraph.Dispose();
         }
 
         /*Touch Points Processing*/
@@ -605,9 +631,9 @@ namespace SLLidarCSDemo {
                             tp1.distance = (tp1.distance + tp2.distance) / 2;
                             tp1.e = tp2.e;
                             tp1.rad = tp2.e - tp1.s;
-                            // Jumping i_v2 to j keeps the absorbed blob out of the output list,
-                            // because the outer loop then resumes after it.
-                            i_v2 = j;
+                            // The absorbed blob is taken out of the list, so it is not output on its
+                            // own, while the blobs between the two stay.
+                            allTouchPoints.RemoveAt(j--);
                             
                         }
                     }
@@ -866,8 +892,8 @@ namespace SLLidarCSDemo {
             int _y;
             if (invertxy)
             {
-                _x = (int)(y - s.BiasY) * s.ResY / s.SizeY;
-                _y = (int)(x - s.BiasX) * s.ResX / s.SizeX;
+                _x = (int)(y - s.BiasY) * s.ResX / s.SizeY;
+                _y = (int)(x - s.BiasX) * s.ResY / s.SizeX;
 
             }
             else
