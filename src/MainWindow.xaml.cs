@@ -125,7 +125,7 @@ namespace SLLidarCSDemo {
             trackingPoints = new List<TrackingPoint>();
 
             displayRange = Convert.ToInt32(trackDisplayRange.Value);
-            MaxSlope = (float)Convert.ToInt32(MaxSlopeTB.Text);
+            MaxSlope = Convert.ToInt32(MaxSlopeTB.Text);
 
             m_ThreadReceive = Task.Run(() => RPLidarAX());
             m_ThreadUpdate = Task.Run(() => UpdateScan());
@@ -388,7 +388,7 @@ namespace SLLidarCSDemo {
 
 
             //Draw grid
-            int range_step = (int)Math.Max(1, (int)(img.Width / scale) / 10);
+            int range_step = Math.Max(1, (int)(img.Width / scale) / 10);
             for (int i = range_step; i <= displayRange; i += range_step)
             {
                 float rad = i * scale;
@@ -659,11 +659,11 @@ namespace SLLidarCSDemo {
                         {
                             float[] xy = ad2xy(tmpTP[i].angle, tmpTP[i].distance);
                             int[] inxy = getMousePos(xy[0], xy[1], screen);
-                            TrackingPoint _tp = new TrackingPoint((float)inxy[0] / (float)screen.ResX, (float)inxy[1] / (float)screen.ResY);
+                            TrackingPoint _tp = new TrackingPoint((float)inxy[0] / screen.ResX, (float)inxy[1] / screen.ResY);
                             _tp.ptEvent = TrackingPoint.POINT_EVENT.DOWN;
                             _tp.hasBorn = false;
-                            _tp.position.X = (float)inxy[0] / (float)screen.ResX;
-                            _tp.position.Y = (float)inxy[1] / (float)screen.ResY;
+                            _tp.position.X = (float)inxy[0] / screen.ResX;
+                            _tp.position.Y = (float)inxy[1] / screen.ResY;
                             trackingPoints.Add(_tp);
                         }
                         TUIOsvr.ProcessTUIO(trackingPoints);
@@ -683,8 +683,8 @@ namespace SLLidarCSDemo {
                             {
                                 float[] xy = ad2xy(_newpoint.angle, _newpoint.distance);
                                 int[] inxy = getMousePos(xy[0], xy[1], screen);
-                                float tpX = (float)_oldpoint.position.X * screen.ResX;
-                                float tpY = (float)_oldpoint.position.Y * screen.ResY;
+                                float tpX = _oldpoint.position.X * screen.ResX;
+                                float tpY = _oldpoint.position.Y * screen.ResY;
                                 TouchPointPair _tmpTPP = new TouchPointPair();
                                 _tmpTPP.dist = distXY(inxy[0], inxy[1], tpX, tpY);
                                 _tmpTPP.newPoint = _newpoint;
@@ -716,8 +716,8 @@ namespace SLLidarCSDemo {
                                 int[] inxy = getMousePos(xy[0], xy[1], screen);
                                 tuioP.ptEvent = TrackingPoint.POINT_EVENT.MOVE;
                                 tuioP.hasMoved = false;
-                                tuioP.position.X = (float)inxy[0] / (float)screen.ResX;
-                                tuioP.position.Y = (float)inxy[1] / (float)screen.ResY;
+                                tuioP.position.X = (float)inxy[0] / screen.ResX;
+                                tuioP.position.Y = (float)inxy[1] / screen.ResY;
                                 if (kalmanEN)
                                 {
                                     Console.WriteLine("Filter Enabled!");
@@ -738,11 +738,11 @@ namespace SLLidarCSDemo {
                         {
                             float[] xy = ad2xy(tmpTP[i].angle, tmpTP[i].distance);
                             int[] inxy = getMousePos(xy[0], xy[1], screen);
-                            TrackingPoint _tp = new TrackingPoint((float)inxy[0] / (float)screen.ResX, (float)inxy[1] / (float)screen.ResY);
+                            TrackingPoint _tp = new TrackingPoint((float)inxy[0] / screen.ResX, (float)inxy[1] / screen.ResY);
                             _tp.ptEvent = TrackingPoint.POINT_EVENT.DOWN;
                             _tp.hasBorn = false;
-                            _tp.position.X = (float)inxy[0] / (float)screen.ResX;
-                            _tp.position.Y = (float)inxy[1] / (float)screen.ResY;
+                            _tp.position.X = (float)inxy[0] / screen.ResX;
+                            _tp.position.Y = (float)inxy[1] / screen.ResY;
                             tmpTrackingPoints.Add(_tp);
                         }
                         for (int i = 0; i < trackingPoints.Count; i++)
@@ -805,8 +805,8 @@ namespace SLLidarCSDemo {
                         {
                             tuioTP.ptEvent = TrackingPoint.POINT_EVENT.DOWN;
                             tuioTP.hasBorn = false;
-                            tuioTP.position.X = (float)inxy[0] / (float)screen.ResX;
-                            tuioTP.position.Y = (float)inxy[1] / (float)screen.ResY;
+                            tuioTP.position.X = (float)inxy[0] / screen.ResX;
+                            tuioTP.position.Y = (float)inxy[1] / screen.ResY;
                             trackingPoints.Clear();
                             trackingPoints.Add(tuioTP);
                             TUIOsvr.ProcessTUIO(trackingPoints);
@@ -837,8 +837,8 @@ namespace SLLidarCSDemo {
                             tuioTP.hasMoved = false;
                             tuioTP.pre_position.X = tuioTP.position.X;
                             tuioTP.pre_position.Y = tuioTP.position.Y;
-                            tuioTP.position.X = (float)inxy[0] / (float)screen.ResX;
-                            tuioTP.position.Y = (float)inxy[1] / (float)screen.ResY;
+                            tuioTP.position.X = (float)inxy[0] / screen.ResX;
+                            tuioTP.position.Y = (float)inxy[1] / screen.ResY;
                             trackingPoints.Clear();
                             trackingPoints.Add(tuioTP);
                             TUIOsvr.ProcessTUIO(trackingPoints);
@@ -866,8 +866,8 @@ namespace SLLidarCSDemo {
                 {
                     tuioTP.ptEvent = TrackingPoint.POINT_EVENT.UP;
                     tuioTP.hasDead = false;
-                    tuioTP.position.X = (float)inxy[0] / (float)screen.ResX;
-                    tuioTP.position.Y = (float)inxy[1] / (float)screen.ResY;
+                    tuioTP.position.X = (float)inxy[0] / screen.ResX;
+                    tuioTP.position.Y = (float)inxy[1] / screen.ResY;
                     trackingPoints.Clear();
                     trackingPoints.Add(tuioTP);
                     TUIOsvr.ProcessTUIO(trackingPoints);
