@@ -115,7 +115,7 @@ namespace SLLidarCSDemo {
             // This Bitmap wraps the WriteableBitmap's back buffer, so GDI+ drawing writes straight
             // into the pixels WPF shows. Its size and stride must match wBitmap, and GDI+ 24bpp
             // RGB is laid out B,G,R in memory, which is the same as WPF Bgr24.
-            bmp = new Bitmap(400, 400, wBitmap.BackBufferStride, System.Drawing.Imaging.PixelFormat.Format24bppRgb, wBitmap.BackBuffer);
+            bmp = new Bitmap(wBitmap.PixelWidth, wBitmap.PixelHeight, wBitmap.BackBufferStride, System.Drawing.Imaging.PixelFormat.Format24bppRgb, wBitmap.BackBuffer);
 
             currPort.Text = Convert.ToString(TUIO_PORT);
             newPort.Text = Convert.ToString(TUIO_PORT);
@@ -272,7 +272,7 @@ namespace SLLidarCSDemo {
                 {
                     DrawScan(bmp);
                 }
-                wBitmap.AddDirtyRect(new Int32Rect(0, 0, 400, 400));
+                wBitmap.AddDirtyRect(new Int32Rect(0, 0, wBitmap.PixelWidth, wBitmap.PixelHeight));
                 wBitmap.Unlock();
             }));
         }
