@@ -1137,18 +1137,18 @@ namespace SLLidarCSDemo {
             TUIOMT.IsChecked = (read_mttuio != "0" ? true : false);
 
             string read_tuioPort = System.Configuration.ConfigurationManager.AppSettings["tuioPortCFG"];
-            string read_chardHealth = System.Configuration.ConfigurationManager.AppSettings["cursorHPCFG"];
+            string read_cursorHP = System.Configuration.ConfigurationManager.AppSettings["cursorHPCFG"];
             string read_cursorSpeed = System.Configuration.ConfigurationManager.AppSettings["cursorSpeedCFG"];
             string read_mergeGap = System.Configuration.ConfigurationManager.AppSettings["mergeGapCFG"];
 
             // The port is read here, but the TUIO sender is created with it only in the
             // constructor.
             TUIO_PORT = Convert.ToInt32(read_tuioPort);
-            MAX_HP = Convert.ToInt32(read_chardHealth);
+            MAX_HP = Convert.ToInt32(read_cursorHP);
             MAX_SPEED = Convert.ToInt32(read_cursorSpeed);
             MERGE_GAP = Convert.ToSingle(read_mergeGap);
             currPort.Text = read_tuioPort;
-            cursorHP.Text = read_chardHealth;
+            cursorHP.Text = read_cursorHP;
             cursorSpeed.Text = read_cursorSpeed;
             mergeGap.Text = read_mergeGap;
 
