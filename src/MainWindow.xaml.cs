@@ -519,8 +519,7 @@ namespace SLLidarCSDemo {
                         // Maps theta into (-180,180], so that sorting by angle keeps points on
                         // both sides of 0 degrees next to each other.
                         float tmpTheta = m_Data[i_d].theta > 180 ? m_Data[i_d].theta - 360 : m_Data[i_d].theta;
-                        float[] _pp = new float[] { tmpTheta, m_Data[i_d].distant };
-                        vertAroundCenter.Add(_pp);
+                        vertAroundCenter.Add(new float[] { tmpTheta, m_Data[i_d].distant });
                         // With CLEARAREA set, points within CLEARAREA/2 degrees of 180 are left
                         // out of blob detection, though they still go into vertAroundCenter.
                         if(m_Data[i_d].theta < 180 - CLEARAREA / 2 || m_Data[i_d].theta >= 180 + CLEARAREA / 2)
